@@ -6,7 +6,7 @@ namespace GaldeLio.Core;
 /// </summary>
 public interface ICloudShellTokenStore
 {
-    (string, string)? Load(Guid connectionId);
+    (string Tenant, string Refresh)? Load(Guid connectionId);
     void Save(Guid connectionId, string tenant, string refreshToken);
     void Delete(Guid connectionId);
 }
