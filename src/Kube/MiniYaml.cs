@@ -56,7 +56,7 @@ public static class MiniYaml
         /// <summary>A leading <c>---</c> line is skipped, anything later is a multi-document error.</summary>
         public void SkipDocumentStart()
         {
-            SkipBlank();
+            while (_pos < _lines.Count && _lines[_pos].Trim() is var t && (t.Length == 0 || t.StartsWith('#'))) _pos++;
             if (_pos < _lines.Count && _lines[_pos].Trim() == "---")
                 _pos++;
         }
@@ -74,6 +74,9 @@ public static class MiniYaml
                 if (t.Length == 0 || t.StartsWith('#')) { _pos++; continue; }
                 if (t == "---" || t == "...")
                     throw Error("several YAML documents in one file aren't supported");
+                // Every node's line passes here, so a tab-indented key is refused wherever it stands.
+                if (_lines[_pos].TrimStart(' ').StartsWith('\t'))
+                    throw Error("tabs can't be used for indentation");
                 return;
             }
         }
