@@ -35,7 +35,7 @@ public sealed class FileTransferTests(Servers servers)
 
         var one = Local("one.txt");
         await backend.UploadAsync(one, remote);
-        var folder = Path.GetDirectoryName(Local("inner.txt", "inner"))!;
+        var folder = Path.Combine(Path.GetDirectoryName(one)!, "folder");
         Directory.CreateDirectory(Path.Combine(folder, "sub"));
         File.WriteAllText(Path.Combine(folder, "sub", "deep.txt"), "deep");
         await backend.UploadAsync(folder, remote);
@@ -44,11 +44,10 @@ public sealed class FileTransferTests(Servers servers)
         await backend.MakeDirectoryAsync(remote + "/made");
 
         var listing = await backend.ListAsync(remote);
-        var top = Path.GetFileName(folder);
-        Assert.Equal([top, "link", "made", "zdir", "b1.txt", "b2.txt", "big.bin", "one.txt", "renamed.txt"], listing.Select(e => e.Name));
+        Assert.Equal(["folder", "link", "made", "zdir", "b1.txt", "b2.txt", "big.bin", "one.txt", "renamed.txt"], listing.Select(e => e.Name));
         Assert.Equal(12345, listing.Single(e => e.Name == "big.bin").Size);
         Assert.True(listing.Single(e => e.Name == "link").IsLink);
-        Assert.Equal("deep", File.ReadAllText(Path.Combine(onDisk, top, "sub", "deep.txt")));
+        Assert.Equal("deep", File.ReadAllText(Path.Combine(onDisk, "folder", "sub", "deep.txt")));
         Assert.Equal("local text", File.ReadAllText(Path.Combine(onDisk, "b2.txt")));
 
         var down = Path.GetDirectoryName(Local("x"))!;
