@@ -73,6 +73,8 @@ public sealed class KubeShellClient : IDisposable
 					case 3: End(ExitReason(Encoding.UTF8.GetString(frame, 1, frame.Length - 1))); return; // the session's status object
 				}
 			}
+			// Dispose between two receives ends the loop here rather than in a receive.
+			End(null);
 		}
 		catch (KubeException ex) { End(ex.Message); }
 		catch (OperationCanceledException) { End(null); }
