@@ -16,6 +16,8 @@ public sealed class StubServer : IAsyncDisposable
         Url = new Uri(_app.Urls.Single().TrimEnd('/') + "/");
     }
 
+    public IServiceProvider Services => _app.Services;
+
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 
     /// <summary>Signs in through the account stand-in as a browser would: the form, then the e-mail address.</summary>
