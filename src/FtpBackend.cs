@@ -64,8 +64,8 @@ public sealed class FtpBackend : IFileBackend
             config = "user = \"" + user + "\"\n";
         }
         // "-K -" makes curl read the config string above from stdin, so the password never appears
-        // in the process's arguments.
-        var a = new List<string> { "-sS", "--ftp-pasv", "--connect-timeout", "15", "-K", "-" };
+        // in the process's arguments. "-g" keeps [ ] and { } in local paths and URLs from being read as globs.
+        var a = new List<string> { "-sS", "-g", "--ftp-pasv", "--connect-timeout", "15", "-K", "-" };
         if (c.FtpUseTls) a.Add("--ssl-reqd");
         a.AddRange(args);
         return ProcessRunner.RunAsync(_exe, a, config, null, TimeSpan.FromMinutes(30), _cancel.Token);

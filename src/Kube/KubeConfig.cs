@@ -28,7 +28,7 @@ public sealed class KubeConfig
 	private KubeConfig(string path, JsonObject root)
 	{
 		Path = path;
-		CurrentContext = Str(root, "current-context");
+		CurrentContext = Str(root, "current-context") is { Length: > 0 } current ? current : null;
 		foreach (var c in Items(root, "contexts"))
 		{
 			var name = Str(c, "name");

@@ -33,7 +33,7 @@ public sealed class FileTransferTests(Servers servers)
         File.CreateSymbolicLink(Path.Combine(onDisk, "link"), Path.Combine(onDisk, "big.bin"));
         Directory.CreateDirectory(Path.Combine(onDisk, "zdir"));
 
-        var one = Local("one.txt");
+        var one = Local("one [draft] {x,y}.txt");
         await backend.UploadAsync(one, remote);
         var folder = Path.Combine(Path.GetDirectoryName(one)!, "folder");
         Directory.CreateDirectory(Path.Combine(folder, "sub"));
@@ -44,7 +44,7 @@ public sealed class FileTransferTests(Servers servers)
         await backend.MakeDirectoryAsync(remote + "/made");
 
         var listing = await backend.ListAsync(remote);
-        Assert.Equal(["folder", "link", "made", "zdir", "b1.txt", "b2.txt", "big.bin", "one.txt", "renamed.txt"], listing.Select(e => e.Name));
+        Assert.Equal(["folder", "link", "made", "zdir", "b1.txt", "b2.txt", "big.bin", "one [draft] {x,y}.txt", "renamed.txt"], listing.Select(e => e.Name));
         Assert.Equal(12345, listing.Single(e => e.Name == "big.bin").Size);
         Assert.True(listing.Single(e => e.Name == "link").IsLink);
         Assert.Equal("deep", File.ReadAllText(Path.Combine(onDisk, "folder", "sub", "deep.txt")));

@@ -105,6 +105,9 @@ public sealed class KubeConfigTests : IDisposable
         Assert.Null(config.CurrentContext);
         Assert.Equal(["dev", "other", "broken", "old"], config.Contexts);
         Assert.Equal("dev", config.Resolve("").ContextName);
+        var emptyCurrent = KubeConfig.Parse(Contexts.Replace("current-context: dev\n", "current-context: \"\"\n"), Path.Combine(_dir, "config"));
+        Assert.Null(emptyCurrent.CurrentContext);
+        Assert.Equal("https://10.0.0.1:6443", emptyCurrent.ServerOf(null));
         Assert.Contains("isn't a kubeconfig", Assert.Throws<KubeException>(() => KubeConfig.Parse("kind: Pod", "pod.yaml")).Message);
     }
 
