@@ -175,10 +175,11 @@ public sealed class CloudShellClient : IDisposable
             }, allowError: true);
             if (Str(poll["error"]) is { } pollError)
             {
-                // These answers mean the user hasn't finished yet, so polling continues at the
-                // same interval.
+                // These answers mean the user hasn't finished yet, so polling continues;
+                // "slow_down" asks for five more seconds between polls.
                 if (pollError is "authorization_pending" or "slow_down")
                 {
+                    if (pollError == "slow_down") interval += 5;
                     continue;
                 }
                 throw new CloudShellException("Sign-in didn't work: " + (Str(poll["error_description"]) ?? pollError));

@@ -64,6 +64,8 @@ public static class ProcessRunner
             CreateNoWindow = true,
             StandardOutputEncoding = System.Text.Encoding.UTF8,
             StandardErrorEncoding = System.Text.Encoding.UTF8,
+            // UTF-8 without a byte-order mark, not the console code page, so names outside ASCII reach sftp and curl intact.
+            StandardInputEncoding = new System.Text.UTF8Encoding(false),
         };
         foreach (var a in args) startInfo.ArgumentList.Add(a);   // never re-split a space-joined string
         // These entries are added to the inherited environment and override any of the same name.

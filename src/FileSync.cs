@@ -77,11 +77,12 @@ public static class FileSync
         }
 
         // A conflict means the two sides disagree about whether a path is a file or a folder; steps beneath
-        // such a path are dropped, and the conflicts themselves go after the other copy steps.
+        // such a path, copies and deletes alike, are dropped, and the conflicts themselves go after the other copy steps.
         var conflictFolders = copy.Where(s => s.Action == StepAction.Conflict).Select(s => s.LocalPath + "/").ToList();
         // The trailing "/" keeps a conflict at "a" from dropping steps under "ab/"; only "a/..."
         // is removed.
         copy = copy.Where(s => s.Action == StepAction.Conflict || !conflictFolders.Any(f => s.LocalPath.StartsWith(f, StringComparison.OrdinalIgnoreCase))).ToList();
+        delete = delete.Where(s => !conflictFolders.Any(f => s.LocalPath.StartsWith(f, StringComparison.OrdinalIgnoreCase))).ToList();
         // This moves conflicts to the end while keeping every other step in its original order.
         copy = copy.Where(s => s.Action != StepAction.Conflict).Concat(copy.Where(s => s.Action == StepAction.Conflict)).ToList();
 

@@ -88,11 +88,16 @@ public sealed class FtpBackend : IFileBackend
     // Several files one after another, one curl run each.
     public async Task DownloadFilesAsync(IReadOnlyList<(string RemotePath, string LocalPath)> files)
     {
+        // The token is taken first: CancelAll swaps in a fresh source before cancelling this one.
+        var cancel = _cancel.Token;
+        var failed = 0;
         foreach (var (remotePath, localPath) in files)
         {
             try { await DownloadAsync(remotePath, localPath); }   // one unreadable name needn't end the whole copy
-            catch (BackendException) when (!_cancel.IsCancellationRequested) { }
+            catch (BackendException) when (!cancel.IsCancellationRequested) { failed++; }
         }
+        // This is thrown only after every file has been tried.
+        if (failed > 0) throw new BackendException($"{failed} file(s) couldn't be downloaded.");
     }
 
     // A folder is uploaded level by level: each remote folder is created before the files that go into it.
@@ -100,6 +105,7 @@ public sealed class FtpBackend : IFileBackend
     {
         if (Directory.Exists(localPath))
         {
+            var cancel = _cancel.Token;
             // Trailing separators are trimmed first; otherwise GetFileName of "C:\x\" would be
             // empty and the folder name lost.
             var top = remoteDirectory.TrimEnd('/') + "/" + Path.GetFileName(localPath.TrimEnd('\\', '/'));
@@ -113,7 +119,7 @@ public sealed class FtpBackend : IFileBackend
                 else
                 {
                     try { await UploadFileToAsync(Path.Combine(localPath, e.Path.Replace('/', Path.DirectorySeparatorChar)), remote); }
-                    catch (BackendException) when (!_cancel.IsCancellationRequested) { failed++; }
+                    catch (BackendException) when (!cancel.IsCancellationRequested) { failed++; }
                 }
             }
             // This is thrown only after every file has been tried.
@@ -129,8 +135,9 @@ public sealed class FtpBackend : IFileBackend
 
     private async Task MakeDirectoryIfMissingAsync(string path)
     {
+        var cancel = _cancel.Token;
         try { await MakeDirectoryAsync(path); }
-        catch (BackendException) when (!_cancel.IsCancellationRequested) { }
+        catch (BackendException) when (!cancel.IsCancellationRequested) { }
     }
 
     public Task UploadFileToAsync(string localPath, string remotePath) => CurlAsync("-T", localPath, Url(remotePath, directory: false));

@@ -8,7 +8,7 @@ public static class RdpFile
     /// </summary>
     public static string Contents(Connection c)
     {
-        var user = c.RdpDomain.Length == 0 ? c.Username : c.RdpDomain + @"\" + c.Username;
+        var user = c.RdpDomain.Length == 0 || c.Username.Length == 0 ? c.Username : c.RdpDomain + @"\" + c.Username;
         List<string> lines =
         [
             $"full address:s:{c.Host}:{c.Port}",

@@ -248,9 +248,9 @@ public static class MiniYaml
             }
             int trailing = 0;
             while (body.Count > 0 && body[body.Count - 1].Length == 0) { body.RemoveAt(body.Count - 1); trailing++; }
-            // Folding: the lines "a", "", "b" join to "a  b", and the double space becomes "\n",
-            // giving "a\nb". A single line break becomes a space.
-            string s = folded ? string.Join(" ", body).Replace("  ", "\n") : string.Join("\n", body);
+            // Folding: a single line break becomes a space, and each blank line becomes "\n", so the
+            // lines "a", "", "b" give "a\nb". Spaces inside a line stay as written.
+            string s = folded ? string.Concat(body.Select((l, i) => l.Length == 0 ? "\n" : i > 0 && body[i - 1].Length > 0 ? " " + l : l)) : string.Join("\n", body);
             if (!strip && body.Count > 0) s += "\n";             // "clip": exactly one trailing line break
             // Keep: a body "a" followed by two blank lines yields "a\n\n\n".
             if (keep) s += new string('\n', trailing);
@@ -384,7 +384,8 @@ public static class MiniYaml
                 char ch = s[i];
                 if (quote != null)
                 {
-                    if (ch == '\\' && quote == '"') { i++; continue; }
+                    // A doubled '' inside single quotes is one apostrophe, not the end of the span.
+                    if ((ch == '\\' && quote == '"') || (ch == '\'' && quote == '\'' && i + 1 < s.Length && s[i + 1] == '\'')) { i++; continue; }
                     if (ch == quote) quote = null;
                     continue;
                 }

@@ -85,7 +85,7 @@ public static class Unattended
         if (Field(m, "type") != "install") return null;
         var salt = Field(m, "salt"); var key = Field(m, "key");
         // A missing or non-integer value becomes 0, which fails the range check.
-        var iterations = m.TryGetProperty("iterations", out var v) && v.TryGetInt32(out var i) ? i : 0;
+        var iterations = m.TryGetProperty("iterations", out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : 0;
         // The key must be exactly 32 bytes, matching DeriveKey's output. The iteration bounds
         // match the checks the viewer applies to a challenge.
         var ok = TryBase64(salt) is { Length: >= 16 and <= 64 } && TryBase64(key) is { Length: 32 } && iterations is >= 10_000 and <= 10_000_000;
@@ -170,8 +170,8 @@ public static class Unattended
                     }
                     var salt = TryBase64(Field(offer, "salt"));
                     // The message type was already "challenge", so offer is an object and
-                    // TryGetProperty can't throw here.
-                    var iterations = offer.TryGetProperty("iterations", out var itv) && itv.TryGetInt32(out var it) ? it : 0;
+                    // TryGetProperty can't throw here; a value that isn't a number reads as 0.
+                    var iterations = offer.TryGetProperty("iterations", out var itv) && itv.ValueKind == JsonValueKind.Number && itv.TryGetInt32(out var it) ? it : 0;
                     var agentNonce = Field(offer, "nonce");
                     // These are the same iteration bounds the agent accepted at install. NewNonce
                     // produces 24 characters (16 bytes in base64), which falls inside 16..64.

@@ -52,9 +52,13 @@ public sealed class LoopbackListener : IDisposable
             var buf = new byte[16 * 1024];
             int n;
             // A single read of up to 16 KiB is taken. The request line is expected to arrive in
-            // it.
-            try { n = await stream.ReadAsync(buf, cts.Token); }
+            // it. A connection that sends nothing for a few seconds, such as a browser's
+            // speculative one, is dropped so the next one is served.
+            using var read = CancellationTokenSource.CreateLinkedTokenSource(cts.Token);
+            read.CancelAfter(TimeSpan.FromSeconds(2));
+            try { n = await stream.ReadAsync(buf, read.Token); }
             catch (IOException) { continue; }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { continue; }
             var requestLine = Encoding.ASCII
                 .GetString(buf, 0, n).Split("\r\n")[0].Split(' ');
             // A malformed request line yields an empty target, which is answered with 404.

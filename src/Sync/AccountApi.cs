@@ -130,7 +130,9 @@ public sealed class AccountApi(string token, HttpClient? http = null)
         // yet.
         using var res = await Shared.PostAsync(new Uri(BaseUrl, "token"),
             new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json"), ct);
-        var json = JsonNode.Parse(await res.Content.ReadAsStringAsync(ct)) as JsonObject;
+        JsonObject? json = null;
+        // A body that isn't JSON, such as a gateway's error page, leaves json null, as in CallAsync.
+        try { json = JsonNode.Parse(await res.Content.ReadAsStringAsync(ct)) as JsonObject; } catch (System.Text.Json.JsonException) { }
 
         var token = json?["token"]?.ToString();
         if (!res.IsSuccessStatusCode || string.IsNullOrEmpty(token))

@@ -200,6 +200,12 @@ public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
         catch (JsonException) { return; } // bad row: skip, don't abandon the sync
         // A payload whose id differs from the item's id is ignored.
         if (serverConn is null || serverConn.Id != uuid) return;
+        // A local edit since the last sync wins over the remote update, as over a remote deletion:
+        // its settings and secrets stay, and the push sends it on top of the new revision.
+        if (idx >= 0 && !overrideLocal
+            && st.Known.TryGetValue(id, out var known)
+            && Fingerprint(list[idx]) != known.Fingerprint)
+        { st.Known[id] = known with { Rev = rev }; return; }
 
         var sealedSec = item["secret"]?.ToString();
         if (sealedSec is { Length: > 0 })

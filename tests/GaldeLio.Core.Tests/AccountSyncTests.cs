@@ -27,9 +27,10 @@ public sealed class AccountSyncTests(AccountServer account)
         var wrongState = await Assert.ThrowsAsync<SyncException>(() => AccountApi.SignInAsync("email", "d", page => _ = Task.Run(async () =>
         {
             var port = HttpUtility.ParseQueryString(page.Query)["port"];
+            using var speculative = new System.Net.Sockets.TcpClient("127.0.0.1", int.Parse(port!));   // a browser's idle extra connection
             using var browser = new HttpClient();
             await browser.GetAsync($"http://127.0.0.1:{port}/callback?code=x&state=other");
-        })));
+        })).WaitAsync(TimeSpan.FromSeconds(30)));
         Assert.Contains("didn't belong", wrongState.Message);
     }
 
@@ -61,8 +62,16 @@ public sealed class AccountSyncTests(AccountServer account)
         bList.Single(c => c.Id == kept.Id).Notes = "edited on B";
         (bList, bState, bResult) = await b.RunAsync(bList, bState);
         Assert.Equal((0, 1, 1), (bResult.Received, bResult.Sent, bResult.RemovedHere));
-        (aList, _, aResult) = await a.RunAsync([], aState);
+        (aList, aState, aResult) = await a.RunAsync([], aState);
         Assert.Equal("edited on B", Assert.Single(aList).Notes);
+
+        // Both edit it again and B syncs first: A's edit since its last sync is kept and sent, not overwritten.
+        aList[0].Notes = "edited on A";
+        bList[0].Notes = "B again";
+        (bList, bState, _) = await b.RunAsync(bList, bState);
+        (aList, _, aResult) = await a.RunAsync(aList, aState);
+        Assert.Equal(("edited on A", 1), (Assert.Single(aList).Notes, aResult.Sent));
+        Assert.Equal("edited on A", Assert.Single((await b.RunAsync(bList, bState)).Connections).Notes);
 
         var wrongKey = SyncCrypto.Key("another passphrase", salt);
         await Assert.ThrowsAsync<SyncException>(() => new SyncEngine(new AccountApi(token), wrongKey, new Secrets()).RunAsync([], new SyncState()));

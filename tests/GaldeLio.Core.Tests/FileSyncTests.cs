@@ -40,8 +40,8 @@ public sealed class FileSyncTests : IDisposable
             (StepAction.Upload, "a.txt", "Different size"), (StepAction.CreateRemoteFolder, "extra", "Folder missing on the server"),
             (StepAction.CreateRemoteFolder, "extra/deep", "Folder missing on the server"), (StepAction.Upload, "extra/deep/f", "Missing on the server"),
             (StepAction.Conflict, "conflict", "A file on one side, a folder on the other — skipped")], steps.Select(s => (s.Action, s.LocalPath, s.Why)));
-        Assert.Equal([StepAction.DeleteRemote, StepAction.DeleteRemote, StepAction.DeleteRemote],
-            Compare(Local, Remote, Direction.LocalToRemote, true).Skip(5).Select(s => s.Action));
+        Assert.Equal([(StepAction.DeleteRemote, "newdir/n_.txt"), (StepAction.DeleteRemote, "newdir")],
+            Compare(Local, Remote, Direction.LocalToRemote, true).Skip(5).Select(s => (s.Action, s.LocalPath)));
     }
 
     [Fact]

@@ -53,6 +53,7 @@ public sealed class FileTransferTests(Servers servers)
         var down = Path.GetDirectoryName(Local("x"))!;
         await backend.DownloadAsync(remote + "/renamed.txt", Path.Combine(down, "r.txt"));
         await backend.DownloadFilesAsync([(remote + "/b1.txt", Path.Combine(down, "1.txt")), (remote + "/big.bin", Path.Combine(down, "2.bin"))]);
+        if (kind == "ftp") Assert.Contains("1 file(s)", (await Assert.ThrowsAsync<BackendException>(() => backend.DownloadFilesAsync([(remote + "/gone.txt", Path.Combine(down, "gone.txt"))]))).Message);
         Assert.Equal(("local text", "local text", 12345L), (File.ReadAllText(Path.Combine(down, "r.txt")), File.ReadAllText(Path.Combine(down, "1.txt")), new FileInfo(Path.Combine(down, "2.bin")).Length));
 
         await backend.DeleteAsync(remote + "/b1.txt", false);
@@ -64,11 +65,13 @@ public sealed class FileTransferTests(Servers servers)
         Assert.Contains("line break", (await Assert.ThrowsAsync<BackendException>(() => backend.MakeDirectoryAsync(remote + "/a\nb"))).Message);
     }
 
-    [Fact]
-    public async Task CancellingStopsASftpBatch()
+    [Theory]
+    [InlineData("sftp")]
+    [InlineData("ftp")]
+    public async Task CancellingStopsABatch(string kind)
     {
-        var (backend, remote, onDisk) = servers.Folder("sftp", "cancel");
-        using (var big = File.Create(Path.Combine(onDisk, "huge.bin"))) big.SetLength(8L << 30);
+        var (backend, remote, onDisk) = servers.Folder(kind, "cancel");
+        using (var big = File.Create(Path.Combine(onDisk, "huge.bin"))) big.SetLength(64L << 30);
         File.WriteAllText(Path.Combine(onDisk, "small.txt"), "s");
         var local = Path.Combine(Path.GetDirectoryName(Local("x"))!, "small.txt");
         var batch = backend.DownloadFilesAsync([(remote + "/huge.bin", "/dev/null"), (remote + "/small.txt", local)]);

@@ -159,10 +159,13 @@ public sealed class KubeConfigTests : IDisposable
               line 1
               line 2
             folded: >
-              one
-              two
+              one  two
+              three
+
+
+              four
             """)!;
-        Assert.Equal("""{"list":["a","b c","d"],"block":[{"x":"1","y":"two"},"plain"],"quoted key":"line 1\nline 2\n","folded":"one two\n"}""",
+        Assert.Equal("""{"list":["a","b c","d"],"block":[{"x":"1","y":"two"},"plain"],"quoted key":"line 1\nline 2\n","folded":"one  two three\n\nfour\n"}""",
             node.ToJsonString().Replace("\\n", "\n").Replace("\n", "\\n"));
     }
 }

@@ -39,6 +39,7 @@ public class ShareCryptoTests
         JsonElement Offer(object o) => JsonSerializer.SerializeToElement(o);
         var offer = Unattended.ReadInstallOffer(Offer(new { type = "install", salt, iterations, key }))!.Value;
         Assert.Null(Unattended.ReadInstallOffer(Offer(new { type = "install", salt, iterations = 5000, key })));
+        Assert.Null(Unattended.ReadInstallOffer(Offer(new { type = "install", salt, iterations = iterations.ToString(), key })));
         Assert.Null(Unattended.ReadInstallOffer(Offer(new { type = "install", salt = "c2hvcnQ=", iterations, key })));
         Assert.Null(Unattended.ReadInstallOffer(Offer(new { type = "install", salt, iterations, key = Convert.ToBase64String(new byte[31]) })));
         Assert.Null(Unattended.ReadInstallOffer(Offer(new { type = "allow", salt, iterations, key })));
