@@ -81,8 +81,9 @@ public static class FileSync
         var conflictFolders = copy.Where(s => s.Action == StepAction.Conflict).Select(s => s.LocalPath + "/").ToList();
         // The trailing "/" keeps a conflict at "a" from dropping steps under "ab/"; only "a/..."
         // is removed.
-        copy = copy.Where(s => s.Action == StepAction.Conflict || !conflictFolders.Any(f => s.LocalPath.StartsWith(f, StringComparison.OrdinalIgnoreCase))).ToList();
-        delete = delete.Where(s => !conflictFolders.Any(f => s.LocalPath.StartsWith(f, StringComparison.OrdinalIgnoreCase))).ToList();
+        bool UnderConflict(Step s) => conflictFolders.Any(f => s.LocalPath.StartsWith(f, StringComparison.OrdinalIgnoreCase));
+        copy = copy.Where(s => s.Action == StepAction.Conflict || !UnderConflict(s)).ToList();
+        delete = delete.Where(s => !UnderConflict(s)).ToList();
         // This moves conflicts to the end while keeping every other step in its original order.
         copy = copy.Where(s => s.Action != StepAction.Conflict).Concat(copy.Where(s => s.Action == StepAction.Conflict)).ToList();
 
