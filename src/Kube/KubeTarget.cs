@@ -1,5 +1,3 @@
-using System.Text.Json.Nodes;
-
 namespace GaldeLio.Core.Kube;
 
 /// <summary>One context of a kubeconfig, fully expanded: which cluster to talk to, where that cluster is, and the credentials.</summary>

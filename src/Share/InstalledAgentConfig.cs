@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text.Json;
 

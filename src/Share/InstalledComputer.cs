@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace GaldeLio.Core.Share;
 
 // A computer set up for unattended access: its id, its name and its operating system.

@@ -1,12 +1,5 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 using System.Text.Json;
 
 namespace GaldeLio.Core.Share;

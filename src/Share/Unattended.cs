@@ -1,5 +1,4 @@
 #nullable disable warnings
-using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

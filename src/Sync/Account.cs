@@ -1,12 +1,7 @@
 using System.Net;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using GaldeLio.Core.Kube;
 
 namespace GaldeLio.Core.Sync;
 
