@@ -209,8 +209,8 @@ public static class AgentWake
 // for each direction.
 public sealed class SecureSession : IDisposable
 {
-    private readonly System.Security.Cryptography.AesGcm _send;
-    private readonly System.Security.Cryptography.AesGcm _receive;
+    private readonly AesGcm _send;
+    private readonly AesGcm _receive;
     private ulong _sent, _received;
     // What the two computers see, once each. Comparing them over the phone is
     // what tells you the connection has not been handed to somebody else.
@@ -239,7 +239,7 @@ public sealed class SecureSession : IDisposable
         // dropped, repeated or reordered frame fails authentication here and closes the
         // connection.
         try { _receive.Decrypt(E2E.Nonce(_received), frame[..^16], frame[^16..], payload); }
-        catch (System.Security.Cryptography.CryptographicException) { throw Tampered(); }
+        catch (CryptographicException) { throw Tampered(); }
         // The counter only advances after a frame authenticates, so it stays in step with the
         // sender's counter.
         _received++;
@@ -257,12 +257,12 @@ public static class E2E
 {
     private static readonly byte[] Label = "rd-e2e-v1"u8.ToArray();
 
-    public static System.Security.Cryptography.ECDiffieHellman NewKey() =>
-        System.Security.Cryptography.ECDiffieHellman.Create(
-            System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+    public static ECDiffieHellman NewKey() =>
+        ECDiffieHellman.Create(
+            ECCurve.NamedCurves.nistP256);
 
     // Uncompressed SEC1 point.
-    public static byte[] PublicBytes(System.Security.Cryptography.ECDiffieHellman key)
+    public static byte[] PublicBytes(ECDiffieHellman key)
     {
         var q = key.ExportParameters(false).Q;
         // 1 + 32 + 32 = 65 bytes for P-256.
@@ -270,19 +270,19 @@ public static class E2E
     }
 
     // The private scalar (fixed-width) and the uncompressed public point.
-    public static System.Security.Cryptography.ECDiffieHellman ImportPrivate(byte[] d, byte[] public65)
+    public static ECDiffieHellman ImportPrivate(byte[] d, byte[] public65)
     {
         if (d.Length != 32 || public65 is not [0x04, _, .., _] || public65.Length != 65)
-            throw new System.Security.Cryptography.CryptographicException("not a P-256 key");
-        return System.Security.Cryptography.ECDiffieHellman.Create(new System.Security.Cryptography.ECParameters
+            throw new CryptographicException("not a P-256 key");
+        return ECDiffieHellman.Create(new ECParameters
         {
-            Curve = System.Security.Cryptography.ECCurve.NamedCurves.nistP256,
+            Curve = ECCurve.NamedCurves.nistP256,
             D = d,
             Q = new() { X = public65[1..33], Y = public65[33..] }
         });
     }
 
-    public static byte[] Agree(System.Security.Cryptography.ECDiffieHellman mine, byte[] theirPublic65)
+    public static byte[] Agree(ECDiffieHellman mine, byte[] theirPublic65)
     {
         // Only an uncompressed P-256 point is accepted, and one the import
         // refuses is reported the same way as a malformed one.
@@ -290,15 +290,15 @@ public static class E2E
             throw new ShareException("The other side's encryption key couldn't be read.", false);
         try
         {
-            using var peer = System.Security.Cryptography.ECDiffieHellman.Create(new System.Security.Cryptography.ECParameters
+            using var peer = ECDiffieHellman.Create(new ECParameters
             {
-                Curve = System.Security.Cryptography.ECCurve.NamedCurves.nistP256,
+                Curve = ECCurve.NamedCurves.nistP256,
                 Q = new() { X = theirPublic65[1..33], Y = theirPublic65[33..] }
             });
             // The raw shared secret is used only as HKDF input in DeriveKeys.
             return mine.DeriveRawSecretAgreement(peer.PublicKey);
         }
-        catch (System.Security.Cryptography.CryptographicException)
+        catch (CryptographicException)
         {
             throw new ShareException("The other side's encryption key couldn't be read.", false);
         }
@@ -315,10 +315,10 @@ public static class E2E
         // Both ephemeral keys and the agent's static key go into the salt in this order, so both
         // sides must pass them in the same roles or keys and code differ. A null static key counts
         // as empty.
-        var salt = System.Security.Cryptography.SHA256.HashData([.. list]);
+        var salt = SHA256.HashData([.. list]);
         // 68 bytes: 0–31 viewer key, 32–63 agent key, 64–67 check code.
-        var okm = System.Security.Cryptography.HKDF.DeriveKey(
-            System.Security.Cryptography.HashAlgorithmName.SHA256, ikm, 68, salt, Label);
+        var okm = HKDF.DeriveKey(
+            HashAlgorithmName.SHA256, ikm, 68, salt, Label);
         // The last four bytes, big-endian, modulo one million: 0x0012D687 is 1,234,567, shown as
         // "234 567"; 5,042 shows as "005 042".
         var code = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(okm.AsSpan(64, 4)) % 1_000_000;
@@ -342,7 +342,7 @@ public static class E2E
     /// </summary>
     public static byte[] Seal(byte[] key, ulong counter, byte kind, ReadOnlySpan<byte> payload)
     {
-        using var aes = new System.Security.Cryptography.AesGcm(key, 16);   // 16-byte tag
+        using var aes = new AesGcm(key, 16);   // 16-byte tag
         return Seal(aes, counter, kind, payload);
     }
 
@@ -355,7 +355,7 @@ public static class E2E
         return n;
     }
 
-    internal static byte[] Seal(System.Security.Cryptography.AesGcm aes, ulong counter, byte kind, ReadOnlySpan<byte> payload)
+    internal static byte[] Seal(AesGcm aes, ulong counter, byte kind, ReadOnlySpan<byte> payload)
     {
         var plaintext = new byte[payload.Length + 1];
         plaintext[0] = kind;
@@ -374,7 +374,7 @@ public static class E2E
         var input = new byte[tag.Length + staticPublic65.Length];
         tag.CopyTo(input);
         staticPublic65.AsSpan().CopyTo(input.AsSpan(tag.Length));
-        return Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(input));
+        return Convert.ToHexStringLower(SHA256.HashData(input));
     }
 }
 
