@@ -53,7 +53,7 @@ public sealed class SyncState
 }
 
 /// <summary>
-/// The sync pull/push (rules 2–8).
+/// The sync pull/push.
 /// Works on in-memory connections + state; the app persists both.
 /// </summary>
 public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
@@ -64,7 +64,7 @@ public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
     /// </summary>
     private static readonly JsonSerializerOptions Json = new();
 
-    /// <summary>Rule 6 settings payload — every field except the secrets.</summary>
+    /// <summary>The settings payload — every field except the secrets.</summary>
     public static JsonObject Settings(Connection c) =>
         (JsonObject)JsonSerializer.SerializeToNode(c, Json)!;
 
@@ -93,8 +93,8 @@ public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
 
     /// <summary>
     /// Pull remote changes since state.LastRev, then push local changes whose
-    /// fingerprint differs from the recorded one, over the same connection
-    /// (rule 7). Returns the new connection list + state for the app to save.
+    /// fingerprint differs from the recorded one, over the same connection.
+    /// Returns the new connection list + state for the app to save.
     /// </summary>
     public async Task<(List<Connection> Connections, SyncState State, Result Result)>
         RunAsync(IReadOnlyList<Connection> local, SyncState state,
@@ -114,7 +114,7 @@ public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
         // Max keeps LastRev from moving backwards, and a missing "rev" leaves it unchanged.
         st.LastRev = Math.Max(st.LastRev, delta["rev"]?.GetValue<int>() ?? st.LastRev);
 
-        // 2. push from the delta snapshot, not a second fetch (rule 4).
+        // 2. push from the delta snapshot, not a second fetch.
         var changes = new JsonArray();
         var sentPrints = new Dictionary<string, string>();
         foreach (var c in list)
@@ -167,7 +167,7 @@ public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
         return (list, st, new Result(received, sent, removed));
     }
 
-    /// <summary>Rule 8: apply one remote item; unchanged-since-sync wins.</summary>
+    /// <summary>Apply one remote item; unchanged-since-sync wins.</summary>
     private void Apply(JsonObject item, List<Connection> list, SyncState st,
                        ref int received, ref int removed, bool overrideLocal)
     {
