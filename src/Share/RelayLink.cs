@@ -236,7 +236,7 @@ public sealed class RelayLink : IAsyncDisposable
 
     private sealed class SecureStream : Stream
     {
-        private readonly RelayLink _pair;
+        private readonly RelayLink _link;
         private readonly ClientWebSocket _ws;
         /// <summary>
         /// Starting empty makes the first read fetch a message.
@@ -244,7 +244,7 @@ public sealed class RelayLink : IAsyncDisposable
         private byte[] _buffer = [];
         private int _offset;
 
-        public SecureStream(RelayLink link, ClientWebSocket ws) { _pair = link; _ws = ws; }
+        public SecureStream(RelayLink link, ClientWebSocket ws) { _link = link; _ws = ws; }
 
         public override async ValueTask<int> ReadAsync(Memory<byte> destination, CancellationToken token = default)
         {
@@ -252,7 +252,7 @@ public sealed class RelayLink : IAsyncDisposable
             // returning 0, which callers would read as end of stream.
             while (_offset >= _buffer.Length)
             {
-                var data = await _pair.ReceiveSealedDataAsync(token);
+                var data = await _link.ReceiveSealedDataAsync(token);
                 if (data is null) return 0;
                 _buffer = data;
                 _offset = 0;
@@ -270,7 +270,7 @@ public sealed class RelayLink : IAsyncDisposable
             const int fragment = 1024 * 1024;
             // A 2.5 MiB write goes out as 1, 1 and 0.5 MiB. An empty write sends nothing.
             for (var offset = 0; offset < source.Length; offset += fragment)
-                await _pair.SendSealedAsync(KindStream, source.Slice(offset, Math.Min(fragment, source.Length - offset)), token);
+                await _link.SendSealedAsync(KindStream, source.Slice(offset, Math.Min(fragment, source.Length - offset)), token);
         }
         public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken token) =>
             ReadAsync(buffer.AsMemory(offset, count), token).AsTask();
@@ -301,14 +301,14 @@ public sealed class RelayLink : IAsyncDisposable
             }
             catch { }
             _ws.Dispose();
-            _pair._secure?.Dispose();
+            _link._secure?.Dispose();
             await base.DisposeAsync();
         }
         protected override void Dispose(bool disposing)
         {
             // Synchronous disposal sends no close frame; it only releases the socket and the
             // session.
-            if (disposing) { _ws.Dispose(); _pair._secure?.Dispose(); }
+            if (disposing) { _ws.Dispose(); _link._secure?.Dispose(); }
             base.Dispose(disposing);
         }
     }
