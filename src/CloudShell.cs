@@ -540,9 +540,9 @@ public sealed class CloudShellClient : IDisposable
             // An empty body counts as an empty object on success. On failure it becomes an error
             // showing the status code.
             return response.IsSuccessStatusCode && allowEmpty
-                ? ([])
+                ? []
                 : response.IsSuccessStatusCode
-                    ? ([])
+                    ? []
                     : throw new CloudShellException($"Azure answered {(int)response.StatusCode} {response.ReasonPhrase}.");
         }
         // A body that isn't a JSON object is rejected even on success.

@@ -22,7 +22,7 @@ public static class MiniYaml
     {
         // CRLF and lone CR become LF before splitting, so indentation and line numbers are the
         // same on every platform. Split always yields at least one line, which Error relies on.
-        var r = new Reader(((text ?? "").Replace("\r\n", "\n").Replace('\r', '\n')).Split('\n').ToList());
+        var r = new Reader((text ?? "").Replace("\r\n", "\n").Replace('\r', '\n').Split('\n').ToList());
         r.SkipDocumentStart();
         if (!r.HasMore) return null;
         var node = r.ParseNode(0);
@@ -36,7 +36,7 @@ public static class MiniYaml
     /// <summary>Reader over the prepared lines (comments/empty lines may remain, skipped).</summary>
     private sealed class Reader
     {
-        private List<string> _lines;
+        private readonly List<string> _lines;
         private int _pos;
 
         public Reader(List<string> lines) => _lines = lines;
@@ -277,7 +277,7 @@ public static class MiniYaml
             if (s[0] == '[' && s[s.Length - 1] == ']')
             {
                 var arr = new JsonArray();
-                foreach (var item in SplitFlow(s.Substring(1, s.Length - 1 - 1)))
+                foreach (var item in SplitFlow(s.Substring(1, s.Length - 2)))
                     arr.Add(Scalar(item));
                 return arr;
             }
@@ -320,7 +320,7 @@ public static class MiniYaml
         {
             // In single quotes the only escape is '' for one '.
             if (s.Length >= 2 && s[0] == '\'' && s[s.Length - 1] == '\'')
-                return s.Substring(1, s.Length - 1 - 1).Replace("''", "'");
+                return s.Substring(1, s.Length - 2).Replace("''", "'");
             if (s.Length >= 2 && s[0] == '"' && s[s.Length - 1] == '"')
             {
                 var sb = new StringBuilder();

@@ -122,7 +122,7 @@ public sealed class LinuxSshChannel : IDisposable
   /// Stderr is drained in the background so its pipe cannot fill and stall SSH; its text becomes
   /// the message when stdout closes.
   /// </summary>
-  private LinuxSshChannel(Process process, string marker) { _process = process; _marker = marker; _reader = new(process.StandardOutput); DrainErrorsAsync(); }
+  private LinuxSshChannel(Process process, string marker) { _process = process; _marker = marker; _reader = new(process.StandardOutput); _ = DrainErrorsAsync(); }
   public bool IsClosed => _closed.IsCancellationRequested;
 
   /// <summary>Starts OpenSSH and verifies the remote sign-in output.</summary>
