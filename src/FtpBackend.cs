@@ -5,8 +5,8 @@ namespace GaldeLio.Core;
 // curl's own FTP commands, with the same credentials and TLS setting.
 public sealed class FtpBackend : IFileBackend
 {
-    private Func<Connection> _connection;
-    private ICredentialStore _credentials;
+    private readonly Func<Connection> _connection;
+    private readonly ICredentialStore _credentials;
     private readonly string _exe;
     private CancellationTokenSource _cancel = new();
 

@@ -19,7 +19,7 @@ public sealed class AccountApi(string token, HttpClient? http = null)
     /// seconds.
     /// </summary>
     private readonly HttpClient _http = http ?? Shared;
-    private string _token = token;
+    private readonly string _token = token;
     private static readonly HttpClient Shared = NewClient();
 
     internal static HttpClient NewClient()
