@@ -91,7 +91,7 @@ public sealed class KubeConfig
 	/// <summary>Parses kubeconfig text; <paramref name="path"/> is used for error messages and relative cert paths.</summary>
 	public static KubeConfig Parse(string text, string path)
 	{
-		JsonNode doc;
+		JsonNode? doc;
 		try { doc = MiniYaml.Parse(text); }
 		catch (FormatException ex) { throw new KubeException($"{System.IO.Path.GetFileName(path)}: {ex.Message}"); }
 		// A missing "kind" is accepted; only a "kind" other than Config is rejected.

@@ -305,7 +305,7 @@ public static class E2E
     }
 
     public static (byte[] Viewer, byte[] Agent, string CheckCode) DeriveKeys(
-        byte[] ikm, byte[] viewerPub, byte[] agentPub, byte[] agentStatic)
+        byte[] ikm, byte[] viewerPub, byte[] agentPub, byte[]? agentStatic)
     {
         var list = new List<byte>();
         list.AddRange(Label);
@@ -329,7 +329,7 @@ public static class E2E
     // other side receives with — plus the check code, agreed independently
     // by both.
     internal static SecureSession Session(bool viewer, byte[] ikm,
-        byte[] viewerPub, byte[] agentPub, byte[] agentStatic)
+        byte[] viewerPub, byte[] agentPub, byte[]? agentStatic)
     {
         var (v, a, code) = DeriveKeys(ikm, viewerPub, agentPub, agentStatic);
         // The viewer sends with the viewer key and receives with the agent key, and the agent does
