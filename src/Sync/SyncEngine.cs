@@ -176,6 +176,10 @@ public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
             || !Guid.TryParse(id, out var uuid)) return;
         var rev = item["rev"]?.GetValue<int>() ?? 0;
         var idx = list.FindIndex(c => c.Id == uuid);
+        // Edited on this device since the last sync: its fingerprint no longer matches the recorded one.
+        var editedHere = idx >= 0 && !overrideLocal
+            && st.Known.TryGetValue(id, out var known)
+            && Fingerprint(list[idx]) != known.Fingerprint;
 
         if (item["deleted"]?.GetValue<bool>() == true)
         {
@@ -183,9 +187,7 @@ public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
             {
                 // The remote deletion loses to a local edit. Dropping the Known entry makes the
                 // next push resend the connection with baseRev 0.
-                if (!overrideLocal
-                    && st.Known.TryGetValue(id, out var k)
-                    && Fingerprint(list[idx]) != k.Fingerprint)
+                if (editedHere)
                 { st.Known.Remove(id); return; } // edited locally since → keep it
                 list.RemoveAt(idx);
                 removed++;
@@ -201,10 +203,8 @@ public sealed class SyncEngine(AccountApi api, byte[] key, ISyncSecrets secrets)
         if (serverConn is null || serverConn.Id != uuid) return;
         // A local edit since the last sync wins over the remote update, as over a remote deletion:
         // its settings and secrets stay, and the push sends it on top of the new revision.
-        if (idx >= 0 && !overrideLocal
-            && st.Known.TryGetValue(id, out var known)
-            && Fingerprint(list[idx]) != known.Fingerprint)
-        { st.Known[id] = known with { Rev = rev }; return; }
+        if (editedHere)
+        { st.Known[id] = st.Known[id] with { Rev = rev }; return; }
 
         var sealedSec = item["secret"]?.ToString();
         if (sealedSec is { Length: > 0 })
